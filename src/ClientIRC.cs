@@ -89,7 +89,7 @@ namespace QuasaBex
 				{
 					Byte[] _ReceiveBytes = new Byte[512];
 						Bytes = _ns.Read	(	_ReceiveBytes, 0, 512);
-						buffer = System.Text.Encoding.Default.GetString(_ReceiveBytes, 0, Bytes).Substring( 0, Bytes );
+						buffer = System.Text.Encoding.Default.GetString(_ReceiveBytes, 0, Bytes);
 						for (int i = 0; i < buffer.Length; i ++) {
 							if (buffer[i] != '\n' && buffer[i] != '\r' && buffer[i]!=(char)0x0F) {
 								result = result + buffer[i];
@@ -112,7 +112,8 @@ namespace QuasaBex
 			{
 				if ( ! isConnected( ) ) return;
 				data += (char)10; 
-				if ( !_stop && _ns.CanWrite ) _ns.Write(System.Text.Encoding.Default.GetBytes(data), 0, data.Length);
+				byte[] bytes = System.Text.Encoding.Default.GetBytes(data);
+				if ( !_stop && _ns.CanWrite ) _ns.Write(bytes, 0, bytes.Length);
 			}
 			catch
 			{ Disconnect(false); }
