@@ -7,7 +7,9 @@ namespace QuasaBex.Tests
 	{
 		static Window Bridge(string channel, int bnet_port = 16112)
 		{
-			return Window.Bridge(channel, bnet_port).Connect("BNET", "Joined channel Lobby");
+			Window window = Window.Bridge(channel, bnet_port).Connect("BNET", "Joined channel Lobby");
+			window.WaitUsers("BNET", "QuasaBex");
+			return window;
 		}
 
 		static Window Other(string channel, int bnet_port = 16112)
@@ -24,7 +26,6 @@ namespace QuasaBex.Tests
 			{
 				Assert.Contains("Version and CD-keys accepted", window.Pane("BNET"));
 				Assert.Contains("Logged on as QuasaBex", window.Pane("BNET"));
-				window.WaitUsers("BNET", "QuasaBex");
 				alice.WaitLine("QuasaBex is now broadcasting Battle.net \u0002Lobby\u0002 channel.");
 			}
 		}
