@@ -432,7 +432,7 @@ namespace QuasaBex
 						if (lasttime.Minutes > 0 && lasttime.Days == 0) last += lasttime.Minutes + " min ";
 						if (lasttime.Seconds > 0 && lasttime.Days == 0 && lasttime.Hours == 0) last += lasttime.Seconds + " sec ";
 
-						SendDataSelf("/n " + user+ " \u000312 " + str + ", seen " + last.Trim() + "ago.");
+						SendDataSelf("/n " + user+ " \u000312 " + str + ", seen " + last.Trim() + " ago.");
 					}
 					else
 					{
