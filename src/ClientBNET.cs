@@ -122,7 +122,7 @@ namespace QuasaBex
 		{
 			MemoryStream text = new MemoryStream();
 			for (byte b = reader.ReadByte(); b != 0; b = reader.ReadByte()) text.WriteByte(b);
-			return Utils.unconvertAccents(Encoding.Default.GetString(text.ToArray()));
+			return Utils.unconvertAccents(Encoding.GetEncoding(28591).GetString(text.ToArray()));
 		}
 
 		void Parse(byte id, BinaryReader reader)

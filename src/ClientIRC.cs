@@ -25,6 +25,7 @@ namespace QuasaBex
         ArrayList _queue = new ArrayList();
         System.Timers.Timer _flood_timer = new System.Timers.Timer(1000);
         int _count;
+        string result = "";
 
         public ClientIRC(Form1 form, string version) : base(form, version)
 		{
@@ -43,9 +44,10 @@ namespace QuasaBex
 
         public	void	FloodControl			( object	source, System.Timers.ElapsedEventArgs e )
 		{
-            if (_queue.Count > 0)
+            string data = null;
+            lock (_queue) if (_queue.Count > 0)
             {
-                SendDataChat((string)_queue[0]);
+                data = (string)_queue[0];
                 _queue.RemoveAt(0);
             }
             else
@@ -54,6 +56,7 @@ namespace QuasaBex
                 if (_count < 0) _count = 0;
                 if (_count == 0) _flood_timer.Stop();
             }
+            if (data != null) SendDataChat(data);
         }
 
 
@@ -82,7 +85,6 @@ namespace QuasaBex
 		{
 			int Bytes;
 			string buffer = "";
-			string		result = "";
 			while ( !_stop && _ns.DataAvailable )
 			{
 				try
@@ -113,7 +115,7 @@ namespace QuasaBex
 				if ( ! isConnected( ) ) return;
 				data += (char)10; 
 				byte[] bytes = System.Text.Encoding.Default.GetBytes(data);
-				if ( !_stop && _ns.CanWrite ) _ns.Write(bytes, 0, bytes.Length);
+				if ( !_stop && _ns.CanWrite ) lock (this) _ns.Write(bytes, 0, bytes.Length);
 			}
 			catch
 			{ Disconnect(false); }
@@ -165,7 +167,7 @@ namespace QuasaBex
 
 					case "ME":
 						SendData("PRIVMSG #" + _channel + " :\u0001ACTION " + data.Substring(pos_end + 1) + "\u0001");
-						EventOnTalkChannel( _nickname, _channel, "\u0001ACTION " + data.Substring(pos_end + 1) + "\u0001");
+						EventOnTalkChannel( _nickname, "#" + _channel, "\u0001ACTION " + data.Substring(pos_end + 1) + "\u0001");
 						break;
 
 					case "TOPIC":
@@ -180,7 +182,7 @@ namespace QuasaBex
 			else
 			{
 				SendData("PRIVMSG #" + _channel + " :" + data);
-				EventOnTalkChannel( _nickname, _channel, data );
+				EventOnTalkChannel( _nickname, "#" + _channel, data );
 			}
 		}
 		
@@ -189,14 +191,16 @@ namespace QuasaBex
 			if ( data.Length == 0 || !isConnected( ) || data.Length == 0) return;	
 			
 			_flood_timer.Start();
-			if(_count == 5)
+			lock (_queue)
 			{
-				_queue.Add(data);
-				return;
+				if(_count == 5)
+				{
+					_queue.Add(data);
+					return;
+				}
+				_count++;
 			}
-
 			SendDataChat(data);
-			_count++;
 		}
 
 
@@ -533,6 +537,7 @@ namespace QuasaBex
 		{
 			_end_motd = false;
 			_pong = true;
+			result = "";
 			AppendTextIRC("Connected to " + _hostname, Color.Green, true);
 
 			_form.Invoke(_form.OnConnectIRC);

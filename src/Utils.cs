@@ -8,7 +8,7 @@ namespace QuasaBex
         public static string unconvertAccents(string text)
         {
             MemoryStream memoryStream = new MemoryStream(
-                Encoding.Default.GetBytes(text));
+                Encoding.GetEncoding(28591).GetBytes(text));
             StreamReader streamReader = new StreamReader(memoryStream);
             string return_text = streamReader.ReadToEnd();
             streamReader.Close();

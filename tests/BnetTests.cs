@@ -71,6 +71,8 @@ namespace QuasaBex.Tests
 					alice.WaitLine("Other waves");
 					alice.WaitLine("From Other: \u000314psst");
 					window.WaitPane("BNET", "From Other: psst");
+					Type utils = typeof(Form1).Assembly.GetType("QuasaBex.Utils");
+					Assert.Equal("Élan é", utils.GetMethod("unconvertAccents").Invoke(null, new object[] { utils.GetMethod("convertAccents").Invoke(null, new object[] { "Élan é" }) }));
 				}
 				alice.WaitLine("Other\u00033 has left Lobby");
 			}

@@ -1,4 +1,9 @@
 using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Net.Sockets;
 using Xunit;
 
 namespace QuasaBex.Tests
@@ -15,6 +20,30 @@ namespace QuasaBex.Tests
 				Setup.Settings("down", irc_port: 6699);
 				window.Connect("IRC", "Unable to connect to 127.0.0.1");
 			}
+		}
+
+		[Fact]
+		public void ALineSplitAcrossTwoReadsIsParsedWhole()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 16667);
+			listener.Start();
+			Setup.Settings("split", irc_port: 16667);
+			using (Window window = new Window())
+			{
+				window.Click("IRC");
+				using (TcpClient server = listener.AcceptTcpClient())
+				{
+					server.ReceiveTimeout = 5000;
+					StreamReader reader = new StreamReader(server.GetStream());
+					server.GetStream().Write(Encoding.ASCII.GetBytes("PING :ab"), 0, 8);
+					Thread.Sleep(500);
+					server.GetStream().Write(Encoding.ASCII.GetBytes("cd\r\n"), 0, 4);
+					string line = reader.ReadLine();
+					while (!line.StartsWith("PONG")) line = reader.ReadLine();
+					Assert.Equal("PONG abcd", line);
+				}
+			}
+			listener.Stop();
 		}
 
 		[Fact]

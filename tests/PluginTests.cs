@@ -26,7 +26,9 @@ namespace QuasaBex.Tests
 					alice.WaitLine("QuasaBex is running plugins: Echo (");
 					alice.WaitLine("Echo information: says back what follows !echo");
 					alice.WaitLine("No nothing plugin found.");
-					alice.WaitLine("PRIVMSG #plug :Alice said: ping");
+					alice.WaitLine("PRIVMSG #plug :Alice said on #plug: ping");
+					window.Type("IRC", "!echo pong");
+					alice.WaitLine("PRIVMSG #plug :QuasaBex said on #plug: pong");
 					Assert.DoesNotContain("!echo", window.Pane("BNET"));
 				}
 				Directory.Delete(folder, true);

@@ -6,6 +6,7 @@ namespace EchoPlugin
 	public class Echo
 	{
 		ClientIRC _socketIRC;
+		string _channel;
 
 		public Echo(ClientIRC irc, ClientBNET bnet)
 		{
@@ -17,10 +18,15 @@ namespace EchoPlugin
 			return new string[] { "Echo", "1.0", "QuasaBex", "", "says back what follows !echo" };
 		}
 
+		public void IRC_EventOnTalkChannel(string user, string channel, string message)
+		{
+			_channel = channel;
+		}
+
 		public bool IRC_ProcessCommands(string user, string command, string args)
 		{
 			if (command != "ECHO") return false;
-			_socketIRC.SendDataSelf(user + " said: " + args);
+			_socketIRC.SendDataSelf(user + " said on #" + _channel + ": " + args);
 			return true;
 		}
 	}
