@@ -83,15 +83,15 @@ namespace QuasaBex
 		
         public	override void	ReceiveData			( )
 		{
-			int Bytes;
+			int bytes_read;
 			string buffer = "";
 			while ( !_stop && _ns.DataAvailable )
 			{
 				try
 				{
-					Byte[] _ReceiveBytes = new Byte[512];
-						Bytes = _ns.Read	(	_ReceiveBytes, 0, 512);
-						buffer = System.Text.Encoding.Default.GetString(_ReceiveBytes, 0, Bytes);
+					Byte[] receive_bytes = new Byte[512];
+						bytes_read = _ns.Read	(	receive_bytes, 0, receive_bytes.Length);
+						buffer = System.Text.Encoding.Default.GetString(receive_bytes, 0, bytes_read);
 						for (int i = 0; i < buffer.Length; i ++) {
 							if (buffer[i] != '\n' && buffer[i] != '\r' && buffer[i]!=(char)0x0F) {
 								result = result + buffer[i];
