@@ -188,7 +188,7 @@ namespace QuasaBex
 		
         public	void	SendDataSelf			( string data )
 		{
-			if ( data.Length == 0 || !isConnected( ) || data.Length == 0) return;	
+			if ( data.Length == 0 || !isConnected( ) ) return;	
 			
 			_flood_timer.Start();
 			lock (_queue)
@@ -401,9 +401,8 @@ namespace QuasaBex
 					break;
 
 				case "PLUGINS":
-					ArrayList plugin_entry = Plugins.GetPlugins();
 					sPluginList = "";
-					foreach (object[] entry in plugin_entry)
+					foreach (object[] entry in Plugins.GetPlugins())
 						sPluginList += (sPluginList==""?"":", ") + (string)entry[1];
 					if (sPluginList != "") 
 						SendDataSelf("/n " + user+ " \u00033 " + "QuasaBex" +" is running plugins: " + sPluginList + " (\u0002!plugin <plugin name>\u0002 for information).");
@@ -661,8 +660,7 @@ namespace QuasaBex
 
 		private void EventOnTalkChannel(string user, string channel, string message)
 		{
-			bool action = false;
-			action = (((message.Length > 7) && (message.Substring(1, 7) == "ACTION ")));
+			bool action = (((message.Length > 7) && (message.Substring(1, 7) == "ACTION ")));
 			if (action)
 				message = Unformat(message.Substring(8, message.Length - 8 - 1));
 			else
