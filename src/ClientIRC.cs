@@ -350,7 +350,7 @@ namespace QuasaBex
 			if ( (text.Length == 0) || (text[0] != '!') ) return false;
 
 			string[] plugin;
-			string	sPluginList ="";
+			string	names_list ="";
 			int pos_start, pos_end;
 			string command = "";
 			string str = "";
@@ -368,13 +368,13 @@ namespace QuasaBex
 					if(users.Length > 0)
 					{
 						SendDataSelf("/n " + user+ " \u000312 " + "Currently, "+ users.Length + " player" + (users.Length>1?"s":"") + " on Battle.net \u0002" + _socketBNET.GetChannel() + "\u0002 channel:");
-						sPluginList = "";
+						names_list = "";
 						for (int i=0;i<users.Length;i++)
 						{
-							sPluginList += (sPluginList==""?users[i]:", " + users[i]);
-							if ( (i > 0) && (i % 8 == 0) ) { SendDataSelf("/n " + user+ " \u000312 " + sPluginList ); sPluginList = ""; }
+							names_list += (names_list==""?users[i]:", " + users[i]);
+							if ( (i > 0) && (i % 8 == 0) ) { SendDataSelf("/n " + user+ " \u000312 " + names_list ); names_list = ""; }
 						}
-						if(sPluginList != "") SendDataSelf("/n " + user+ " \u000312 " + sPluginList );
+						if(names_list != "") SendDataSelf("/n " + user+ " \u000312 " + names_list );
 					}
 					else SendDataSelf("/n " + user+ " \u00034 " + "QuasaBex" +" is not connected to Battle.net.");
 					break;
@@ -401,11 +401,11 @@ namespace QuasaBex
 					break;
 
 				case "PLUGINS":
-					sPluginList = "";
+					names_list = "";
 					foreach (object[] entry in Plugins.GetPlugins())
-						sPluginList += (sPluginList==""?"":", ") + (string)entry[1];
-					if (sPluginList != "") 
-						SendDataSelf("/n " + user+ " \u00033 " + "QuasaBex" +" is running plugins: " + sPluginList + " (\u0002!plugin <plugin name>\u0002 for information).");
+						names_list += (names_list==""?"":", ") + (string)entry[1];
+					if (names_list != "") 
+						SendDataSelf("/n " + user+ " \u00033 " + "QuasaBex" +" is running plugins: " + names_list + " (\u0002!plugin <plugin name>\u0002 for information).");
 					else SendDataSelf("/n " + user+ " \u00033 "+ "QuasaBex" +" is running no plugins.");
 					break;
 
