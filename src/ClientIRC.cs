@@ -25,7 +25,7 @@ namespace QuasaBex
         ArrayList _queue = new ArrayList();
         System.Timers.Timer _flood_timer = new System.Timers.Timer(1000);
         int _count;
-        string result = "";
+        string _line = "";
 
         public ClientIRC(Form1 form, string version) : base(form, version)
 		{
@@ -94,12 +94,12 @@ namespace QuasaBex
 						buffer = System.Text.Encoding.Default.GetString(receive_bytes, 0, bytes_read);
 						for (int i = 0; i < buffer.Length; i ++) {
 							if (buffer[i] != '\n' && buffer[i] != '\r' && buffer[i]!=(char)0x0F) {
-								result = result + buffer[i];
+								_line = _line + buffer[i];
 							} else {
-								if (result != "") {
-									Parse	(	result	);
+								if (_line != "") {
+									Parse	(	_line	);
 								}
-								result = "";
+								_line = "";
 							}
 						}
 				}
@@ -536,7 +536,7 @@ namespace QuasaBex
 		{
 			_end_motd = false;
 			_pong = true;
-			result = "";
+			_line = "";
 			AppendTextIRC("Connected to " + _hostname, Color.Green, true);
 
 			_form.Invoke(_form.OnConnectIRC);
